@@ -1,0 +1,236 @@
+using System;
+using System.IO;
+
+namespace MHW_Tex
+{
+    class Program
+    {
+        /// <summary>
+        /// Converts the single file named in args[0] between .tex and .dds, choosing the direction
+        /// from its last three characters; a missing argument throws here.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            bool isDDS = false;
+            string mainDir = System.IO.Directory.GetCurrentDirectory() + "\\";
+                string fName = args[0];
+                // The match below is case-sensitive, and any extension other than "dds" leaves
+                // isDDS false, so the tex-to-dds path runs.
+                string fileExt = fName.Substring(fName.Length - 3, 3);
+                string[] fileAr = fName.Split('_');
+                // Keeps the text after the last underscore minus its final four characters (the
+                // ".dds" part); "RMT" there selects texture type 22 instead of 23.
+                string fileShort = fileAr[fileAr.Length - 1].Substring(0, fileAr[fileAr.Length - 1].Length - 4);
+
+                string newFile = fName.Substring(0, fName.Length - 3);
+                byte[] fContent = File.ReadAllBytes(fName);
+                byte[] w, h;
+                int WF = 0, HF = 0, MipMapCount;
+                byte[] newFileBytes;
+                int TexType = 0;
+                string dds8Char = "";
+                if (fileExt == "dds")
+                {
+                    isDDS = true;
+                    newFile = newFile + "tex";
+                    // The four characters at bytes 84-87 choose the format id written to the tex
+                    // header and the mip table sizes.
+                    dds8Char = System.Text.Encoding.Default.GetString(fContent, 84, 4);
+                }
+                else if (fileExt == "tex")
+                {
+                    newFile = newFile + "dds";
+                    TexType = fContent[36];
+                }
+
+                MemoryStream bStream = new MemoryStream();
+                
+
+                //FROM TEX TO DDS
+                if (isDDS == false)
+                {
+                    w = new byte[2];
+                    h = new byte[2];
+                    w[0] = fContent[24];
+                    w[1] = fContent[25];
+                    h[0] = fContent[28];
+                    h[1] = fContent[29];
+                    // Bytes 24-25 end up in HF and bytes 28-29 in WF; the header below writes WF
+                    // first, then HF.
+                    WF = BitConverter.ToInt16(h, 0);
+                    HF = BitConverter.ToInt16(w, 0);
+                    MipMapCount = fContent[20];
+                    //Get the big side 
+                    Int16 maxSide;
+                    if (WF > HF){maxSide = (Int16)WF;}
+                    else { maxSide = (Int16)HF; }
+                    //Get the table bit offset
+                    Int16 tArray;
+                    if (MipMapCount > 1)
+                    {
+                        // maxSide / 256 is integer division before the log, so sides that are not
+                        // powers of two round down. Examples: 1024 gives 8*2+256 = 272, 128 gives
+                        // 256-8*1 = 248, and 768 gives log2(3) = 1.58, so ToInt16 rounds 268.7 to
+                        // 269.
+                        if (maxSide >= 256){tArray = System.Convert.ToInt16(8.0 * (System.Math.Log((double)(maxSide / 256), 2.0)) + 256);}
+                        else {tArray = System.Convert.ToInt16(256.0 - 8.0 * (System.Math.Log((double)(256 / maxSide), 2.0)));}
+                    }
+                    else {tArray = 192;}
+                    // Everything after the tex header and mip table is copied unchanged as pixel
+                    // data.
+                    newFileBytes = new byte[fContent.Length - tArray];
+                    System.Buffer.BlockCopy(fContent, tArray, newFileBytes, 0, newFileBytes.Length);
+                    bStream.Write(System.Text.Encoding.ASCII.GetBytes("DDS |"), 0, 5);
+                    bStream.Write(new byte[3], 0, 3);
+                    bStream.Write(BitConverter.GetBytes(4103), 0, 2);
+                    // Only the low two bytes of the value are written, completing the four-byte
+                    // flags field.
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(65546), 0, 2); } else{ bStream.Write(new byte[2], 0, 2); }
+                    bStream.Write(BitConverter.GetBytes(WF), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(HF), 0, 4);
+                    // For example, a 256x256 image gives 256*256/2 = 32768.
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(WF * HF / 2), 0, 4); }else{ bStream.Write(BitConverter.GetBytes(4096), 0, 4); }
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(1), 0, 4); }else{ bStream.Write(new byte[4], 0, 4); }
+                    // For example, WF = 1024 gives log2(1024)+1 = 11 levels.
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log((double)WF, 2.0) + 1.0)), 0, 4); }else{bStream.Write(BitConverter.GetBytes(1), 0, 4);}
+                    bStream.Write(new byte[44], 0, 44);
+                    bStream.Write(BitConverter.GetBytes(32), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(4), 0, 4);
+                    if (TexType == 23 | TexType == 22){bStream.Write(System.Text.Encoding.ASCII.GetBytes("DXT1"), 0, 4);}
+                    else if (TexType == 26) { bStream.Write(System.Text.Encoding.ASCII.GetBytes("BC5U"), 0, 4); }
+                    else if (TexType == 31) { bStream.Write(System.Text.Encoding.ASCII.GetBytes("DX10"), 0, 4); }
+                    bStream.Write(new byte[8], 0, 8);
+                    bStream.Write(new byte[12], 0, 12);
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(4198408), 0, 4); }else{bStream.Write(new byte[4], 0, 4);}
+                    bStream.Write(new byte[16], 0, 16);
+                    // DX10 textures get a 20-byte extension header after the 128-byte DDS header.
+                    if (TexType == 31)
+                    {
+                        bStream.Write(BitConverter.GetBytes(98), 0, 4);
+                        bStream.Write(BitConverter.GetBytes(3), 0, 4);
+                        bStream.Write(new byte[4], 0, 4);
+                        bStream.Write(BitConverter.GetBytes(1), 0, 4);
+                        bStream.Write(new byte[4], 0, 4);
+                    }
+                    bStream.Write(newFileBytes, 0, newFileBytes.Length);
+                }
+
+                //FROM DDS TO TEX
+                else
+                {
+                    h = new byte[2];
+                    w = new byte[2];
+                    w[0] = fContent[12];
+                    w[1] = fContent[13];
+                    h[0] = fContent[16];
+                    h[1] = fContent[17];
+                    HF = BitConverter.ToInt16(w, 0);
+                    WF = BitConverter.ToInt16(h, 0);
+                    //Get the big side
+                    Int16 maxSide;
+                    if (WF > HF) { maxSide = (Int16)WF; } else { maxSide = (Int16)HF; }
+                    //Get the table bit offset
+                    int tArray;
+                    if (maxSide >= 256) { tArray = System.Convert.ToInt16(8.0 * (System.Math.Log((double)(maxSide / 256), 2.0)) + 256); }
+                    else { tArray = System.Convert.ToInt16(256.0 - 8.0 * (System.Math.Log((double)(256 / maxSide), 2.0))); }
+                    // Assumes a plain 128-byte DDS header; the rest is copied as pixel data.
+                    newFileBytes = new byte[fContent.Length - 128];
+                    System.Buffer.BlockCopy(fContent, 128, newFileBytes, 0, newFileBytes.Length);
+                    bStream.Write(System.Text.Encoding.ASCII.GetBytes("TEX"), 0, 3);
+                    bStream.Write(new byte[1], 0, 1);
+                    bStream.Write(BitConverter.GetBytes(16), 0, 4);
+                    bStream.Write(new byte[8], 0, 8);
+                    bStream.Write(BitConverter.GetBytes(2), 0, 4);
+                    // The mip count comes from the larger side: 1024 gives 11.
+                    bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0)), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(WF), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(HF), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(1), 0, 4);
+                    if (dds8Char == "DXT1")
+                    {
+                        if (fileShort == "RMT"){bStream.Write(BitConverter.GetBytes(22), 0, 4);}
+                        else {bStream.Write(BitConverter.GetBytes(23), 0, 4);} 
+                    }
+                    else if (dds8Char == "BC5U") { bStream.Write(BitConverter.GetBytes(26), 0, 4); }
+                    else if (dds8Char == "DX10") { bStream.Write(BitConverter.GetBytes(31), 0, 4); }
+                    bStream.Write(BitConverter.GetBytes(1), 0, 4);
+                    bStream.Write(new byte[12], 0, 12);
+                    bStream.Write(BitConverter.GetBytes(65535), 0, 2);
+                    bStream.Write(BitConverter.GetBytes(65535), 0, 2);
+                    bStream.Write(new byte[8], 0, 8);
+                    // For formats other than DXT1 and BC5U, these four bytes are written only when
+                    // HF equals WF.
+                    if (dds8Char == "DXT1" | dds8Char == "BC5U") { bStream.Write(new byte[4], 0, 4); } else { if (HF == WF) { bStream.Write(BitConverter.GetBytes(1), 0, 4); } }
+                    bStream.Write(new byte[8], 0, 8);
+
+                    for (int i = 0; i < 20; i++){bStream.Write(BitConverter.GetBytes(65535), 0, 2);}
+                    //sub-levels offset
+                    int HL=0, WL=0, MipMapSize;
+                    if (dds8Char == "BC5U") { HL = WF; WL = HF; }
+                    else { HL = WF;WL = WF; }
+                    bStream.Write(BitConverter.GetBytes(HL), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(WL), 0, 2);
+                    bStream.Write(BitConverter.GetBytes(HL), 0, 2);
+                    bStream.Write(new byte[8], 0, 8);
+                    bStream.Write(BitConverter.GetBytes(WL), 0, 2);
+                    bStream.Write(BitConverter.GetBytes(HL), 0, 2);
+                    bStream.Write(new byte[4], 0, 4);
+                    bStream.Write(new byte[4], 0, 4);
+                    bStream.Write(BitConverter.GetBytes(WL), 0, 2);
+                    bStream.Write(BitConverter.GetBytes(HL), 0, 2);
+                    bStream.Write(new byte[8], 0, 8);
+                    bStream.Write(new byte[24], 0, 24);
+                    // tArray is the offset of the first pixel byte and the base of every mip
+                    // offset that follows.
+                    bStream.Write(BitConverter.GetBytes(tArray), 0, 4);
+                    bStream.Write(new byte[4], 0, 4);
+                    int firstLev = 0, MipLev, boff = 8, blocks =0; 
+                    if (dds8Char == "DXT1")
+                    {
+                        // The offset of the second level sits after the full-size level. A
+                        // 1024x1024 DXT1 image gives 1024*1024/2 + 272 = 524560.
+                        firstLev = HF * WF / 2 + tArray;
+                        blocks = HF * WF / 8;
+                        boff = 8;
+                    }
+                    else if (dds8Char == "BC5U")
+                    {
+                        // BC5U uses twice the DXT1 size per pixel, so level 0 spans HF*WF bytes.
+                        firstLev = HF * WF + tArray;
+                        blocks = HF * WF / 4;
+                        boff = 16;
+                    }
+                     bStream.Write(BitConverter.GetBytes(firstLev), 0, 4);
+                    bStream.Write(new byte[4], 0, 4);
+                    // Writes one entry fewer than the mip count, besides the first and last
+                    // entries. For 1024 that is log2(1024)-2 = 8 entries.
+                    int loopit = System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0)) - 2;
+                    MipLev = firstLev + blocks; 
+                    // For a 1024x1024 DXT1 image, (524560 + 131072 - 272) / 5 = 131072.
+                    MipMapSize= (MipLev-tArray)/5; //+20% of total mip size
+                    for (int i = 0; i < loopit; i++)
+                    {
+                        if(i>0)
+                        {
+                            // Each further level is a quarter of the previous one, but never less
+                            // than one block (boff bytes).
+                            MipMapSize /= 4; if(MipMapSize<boff) { MipMapSize = boff; }
+                            MipLev += MipMapSize;
+                        }
+                        bStream.Write(BitConverter.GetBytes(MipLev), 0, 4);
+                        bStream.Write(new byte[4], 0, 4);
+                    }
+                    // The last entry adds one more block past the previous level.
+                    bStream.Write(BitConverter.GetBytes(MipLev+boff), 0, 4);
+                    bStream.Write(new byte[4], 0, 4);  
+                   bStream.Write(newFileBytes, 0, newFileBytes.Length);
+                }
+                // File.Move throws when the destination exists, so the previous backup is removed
+                // first. Only one backup is ever kept.
+                if (File.Exists(newFile + @".old")) { File.Delete(newFile + @".old"); }
+                if (File.Exists(newFile)) { File.Move(newFile, newFile + @".old"); }
+                File.WriteAllBytes(newFile, bStream.ToArray());
+                bStream.Close();
+        }
+    }
+}
