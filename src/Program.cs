@@ -133,9 +133,12 @@ namespace MHW_Tex
                     int tArray;
                     if (maxSide >= 256) { tArray = System.Convert.ToInt16(8.0 * (System.Math.Log((double)(maxSide / 256), 2.0)) + 256); }
                     else { tArray = System.Convert.ToInt16(256.0 - 8.0 * (System.Math.Log((double)(256 / maxSide), 2.0))); }
-                    // Assumes a plain 128-byte DDS header; the rest is copied as pixel data.
-                    newFileBytes = new byte[fContent.Length - 128];
-                    System.Buffer.BlockCopy(fContent, 128, newFileBytes, 0, newFileBytes.Length);
+                    // The pixel data follows the 128-byte DDS header, and the 20-byte DX10 header too
+                    // for DX10; the rest is copied as pixel data.
+                    int ddsHead = 128;
+                    if (dds8Char == "DX10") { ddsHead = 148; }
+                    newFileBytes = new byte[fContent.Length - ddsHead];
+                    System.Buffer.BlockCopy(fContent, ddsHead, newFileBytes, 0, newFileBytes.Length);
                     bStream.Write(System.Text.Encoding.ASCII.GetBytes("TEX"), 0, 3);
                     bStream.Write(new byte[1], 0, 1);
                     bStream.Write(BitConverter.GetBytes(16), 0, 4);
@@ -158,9 +161,9 @@ namespace MHW_Tex
                     bStream.Write(BitConverter.GetBytes(65535), 0, 2);
                     bStream.Write(BitConverter.GetBytes(65535), 0, 2);
                     bStream.Write(new byte[8], 0, 8);
-                    // For formats other than DXT1 and BC5U, these four bytes are written only when
-                    // HF equals WF.
-                    if (dds8Char == "DXT1" | dds8Char == "BC5U") { bStream.Write(new byte[4], 0, 4); } else { if (HF == WF) { bStream.Write(BitConverter.GetBytes(1), 0, 4); } }
+                    // For formats other than DXT1 and BC5U, these four bytes hold 1 when HF equals WF;
+                    // otherwise they are zero.
+                    if (dds8Char == "DXT1" | dds8Char == "BC5U" | HF != WF) { bStream.Write(new byte[4], 0, 4); } else { bStream.Write(BitConverter.GetBytes(1), 0, 4); }
                     bStream.Write(new byte[8], 0, 8);
 
                     for (int i = 0; i < 20; i++){bStream.Write(BitConverter.GetBytes(65535), 0, 2);}
@@ -193,9 +196,9 @@ namespace MHW_Tex
                         blocks = HF * WF / 8;
                         boff = 8;
                     }
-                    else if (dds8Char == "BC5U")
+                    else if (dds8Char == "BC5U" | dds8Char == "DX10")
                     {
-                        // BC5U uses twice the DXT1 size per pixel, so level 0 spans HF*WF bytes.
+                        // BC5U and BC7 use twice the DXT1 size per pixel, so level 0 spans HF*WF bytes.
                         firstLev = HF * WF + tArray;
                         blocks = HF * WF / 4;
                         boff = 16;

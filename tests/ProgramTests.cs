@@ -91,6 +91,17 @@ namespace MHW_Tex.Tests
             RoundTrip("plain");
         }
 
+        [Theory]
+        [InlineData(256, 256)]
+        [InlineData(256, 128)]
+        public void Dx10RoundTripKeepsHeaderAndPixels(int width, int height)
+        {
+            int[] starts = MakeDds("bc7.dds", "DX10", width, height);
+            byte[] tex = RoundTrip("bc7");
+            Assert.Equal(new[] { 31, width, height, width == height ? 1 : 0 }, new[] { BitConverter.ToInt32(tex, 36), BitConverter.ToInt32(tex, 24), BitConverter.ToInt32(tex, 28), BitConverter.ToInt32(tex, 68) });
+            Assert.Equal(starts, MipTable(tex));
+        }
+
         [Fact]
         public void ExistingOutputIsKeptAsOldAndOlderOldReplaced()
         {
