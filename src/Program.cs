@@ -14,9 +14,9 @@ namespace MHW_Tex
             bool isDDS = false;
             string mainDir = System.IO.Directory.GetCurrentDirectory() + "\\";
                 string fName = args[0];
-                // The match below is case-sensitive, and any extension other than "dds" leaves
+                // The match below ignores case, and any extension other than "dds" leaves
                 // isDDS false, so the tex-to-dds path runs.
-                string fileExt = fName.Substring(fName.Length - 3, 3);
+                string fileExt = fName.Substring(fName.Length - 3, 3).ToLower();
                 string[] fileAr = fName.Split('_');
                 // Keeps the text after the last underscore minus its final four characters (the
                 // ".dds" part); "RMT" there selects texture type 22 instead of 23.
@@ -68,12 +68,9 @@ namespace MHW_Tex
                     Int16 tArray;
                     if (MipMapCount > 1)
                     {
-                        // maxSide / 256 is integer division before the log, so sides that are not
-                        // powers of two round down. Examples: 1024 gives 8*2+256 = 272, 128 gives
-                        // 256-8*1 = 248, and 768 gives log2(3) = 1.58, so ToInt16 rounds 268.7 to
-                        // 269.
-                        if (maxSide >= 256){tArray = System.Convert.ToInt16(8.0 * (System.Math.Log((double)(maxSide / 256), 2.0)) + 256);}
-                        else {tArray = System.Convert.ToInt16(256.0 - 8.0 * (System.Math.Log((double)(256 / maxSide), 2.0)));}
+                        // The header is 184 bytes, then one 8-byte mip table entry per stored level:
+                        // 11 levels give 272.
+                        tArray = System.Convert.ToInt16(184 + 8 * MipMapCount);
                     }
                     else {tArray = 192;}
                     // Everything after the tex header and mip table is copied unchanged as pixel
@@ -91,14 +88,15 @@ namespace MHW_Tex
                     // For example, a 256x256 image gives 256*256/2 = 32768.
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(WF * HF / 2), 0, 4); }else{ bStream.Write(BitConverter.GetBytes(4096), 0, 4); }
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(1), 0, 4); }else{ bStream.Write(new byte[4], 0, 4); }
-                    // For example, WF = 1024 gives log2(1024)+1 = 11 levels.
-                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log((double)WF, 2.0) + 1.0)), 0, 4); }else{bStream.Write(BitConverter.GetBytes(1), 0, 4);}
+                    // The level count stored in the tex header.
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(MipMapCount), 0, 4); }else{bStream.Write(BitConverter.GetBytes(1), 0, 4);}
                     bStream.Write(new byte[44], 0, 44);
                     bStream.Write(BitConverter.GetBytes(32), 0, 4);
                     bStream.Write(BitConverter.GetBytes(4), 0, 4);
                     if (TexType == 23 | TexType == 22){bStream.Write(System.Text.Encoding.ASCII.GetBytes("DXT1"), 0, 4);}
                     else if (TexType == 26) { bStream.Write(System.Text.Encoding.ASCII.GetBytes("BC5U"), 0, 4); }
                     else if (TexType == 31) { bStream.Write(System.Text.Encoding.ASCII.GetBytes("DX10"), 0, 4); }
+                    else { bStream.Write(new byte[4], 0, 4); }
                     bStream.Write(new byte[8], 0, 8);
                     bStream.Write(new byte[12], 0, 12);
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(4198408), 0, 4); }else{bStream.Write(new byte[4], 0, 4);}
@@ -131,8 +129,8 @@ namespace MHW_Tex
                     if (WF > HF) { maxSide = (Int16)WF; } else { maxSide = (Int16)HF; }
                     //Get the table bit offset
                     int tArray;
-                    if (maxSide >= 256) { tArray = System.Convert.ToInt16(8.0 * (System.Math.Log((double)(maxSide / 256), 2.0)) + 256); }
-                    else { tArray = System.Convert.ToInt16(256.0 - 8.0 * (System.Math.Log((double)(256 / maxSide), 2.0))); }
+                    // The header is 184 bytes, then one 8-byte mip table entry per level.
+                    tArray = 184 + 8 * System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0);
                     // The pixel data follows the 128-byte DDS header, and the 20-byte DX10 header too
                     // for DX10; the rest is copied as pixel data.
                     int ddsHead = 128;

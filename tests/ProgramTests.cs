@@ -84,11 +84,14 @@ namespace MHW_Tex.Tests
             Assert.Equal(Read(name)[128..], tex[256..]);
         }
 
-        [Fact]
-        public void TexBecomesTheSameDds()
+        [Theory]
+        [InlineData(256)]
+        [InlineData(768)]
+        public void TexBecomesTheSameDds(int side)
         {
-            MakeDds("plain.dds", "DXT1", 256, 256);
-            RoundTrip("plain");
+            MakeDds("plain.dds", "DXT1", side, side);
+            byte[] tex = RoundTrip("plain");
+            Assert.Equal(tex.Length - (Read("plain.dds").Length - 128), BitConverter.ToInt32(tex, 184));
         }
 
         [Theory]
@@ -100,6 +103,7 @@ namespace MHW_Tex.Tests
             byte[] tex = RoundTrip("bc7");
             Assert.Equal(new[] { 31, width, height, width == height ? 1 : 0 }, new[] { BitConverter.ToInt32(tex, 36), BitConverter.ToInt32(tex, 24), BitConverter.ToInt32(tex, 28), BitConverter.ToInt32(tex, 68) });
             Assert.Equal(starts, MipTable(tex));
+            Assert.Equal(starts.Length, BitConverter.ToInt32(Read("bc7.dds"), 28));
         }
 
         [Fact]
