@@ -25,7 +25,7 @@ namespace MHW_Tex
                 string newFile = fName.Substring(0, fName.Length - 3);
                 byte[] fContent = File.ReadAllBytes(fName);
                 byte[] w, h;
-                int WF = 0, HF = 0, MipMapCount;
+                int width = 0, height = 0, MipMapCount;
                 byte[] newFileBytes;
                 int TexType = 0;
                 string dds8Char = "";
@@ -55,15 +55,15 @@ namespace MHW_Tex
                     w[1] = fContent[25];
                     h[0] = fContent[28];
                     h[1] = fContent[29];
-                    // Bytes 24-25 end up in HF and bytes 28-29 in WF; the header below writes WF
-                    // first, then HF.
-                    WF = BitConverter.ToInt16(h, 0);
-                    HF = BitConverter.ToInt16(w, 0);
+                    // Bytes 24-25 end up in width and bytes 28-29 in height; the header below writes height
+                    // first, then width.
+                    height = BitConverter.ToInt16(h, 0);
+                    width = BitConverter.ToInt16(w, 0);
                     MipMapCount = fContent[20];
                     //Get the big side 
                     Int16 maxSide;
-                    if (WF > HF){maxSide = (Int16)WF;}
-                    else { maxSide = (Int16)HF; }
+                    if (height > width){maxSide = (Int16)height;}
+                    else { maxSide = (Int16)width; }
                     //Get the table bit offset
                     Int16 tArray;
                     if (MipMapCount > 1)
@@ -83,10 +83,10 @@ namespace MHW_Tex
                     // Only the low two bytes of the value are written, completing the four-byte
                     // flags field.
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(65546), 0, 2); } else{ bStream.Write(new byte[2], 0, 2); }
-                    bStream.Write(BitConverter.GetBytes(WF), 0, 4);
-                    bStream.Write(BitConverter.GetBytes(HF), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(height), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(width), 0, 4);
                     // For example, a 256x256 image gives 256*256/2 = 32768.
-                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(WF * HF / 2), 0, 4); }else{ bStream.Write(BitConverter.GetBytes(4096), 0, 4); }
+                    if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(height * width / 2), 0, 4); }else{ bStream.Write(BitConverter.GetBytes(4096), 0, 4); }
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(1), 0, 4); }else{ bStream.Write(new byte[4], 0, 4); }
                     // The level count stored in the tex header.
                     if (MipMapCount > 1) { bStream.Write(BitConverter.GetBytes(MipMapCount), 0, 4); }else{bStream.Write(BitConverter.GetBytes(1), 0, 4);}
@@ -118,15 +118,15 @@ namespace MHW_Tex
                 {
                     h = new byte[2];
                     w = new byte[2];
-                    w[0] = fContent[12];
-                    w[1] = fContent[13];
-                    h[0] = fContent[16];
-                    h[1] = fContent[17];
-                    HF = BitConverter.ToInt16(w, 0);
-                    WF = BitConverter.ToInt16(h, 0);
+                    h[0] = fContent[12];
+                    h[1] = fContent[13];
+                    w[0] = fContent[16];
+                    w[1] = fContent[17];
+                    height = BitConverter.ToInt16(h, 0);
+                    width = BitConverter.ToInt16(w, 0);
                     //Get the big side
                     Int16 maxSide;
-                    if (WF > HF) { maxSide = (Int16)WF; } else { maxSide = (Int16)HF; }
+                    if (width > height) { maxSide = (Int16)width; } else { maxSide = (Int16)height; }
                     //Get the table bit offset
                     int tArray;
                     // The header is 184 bytes, then one 8-byte mip table entry per level.
@@ -144,8 +144,8 @@ namespace MHW_Tex
                     bStream.Write(BitConverter.GetBytes(2), 0, 4);
                     // The mip count comes from the larger side: 1024 gives 11.
                     bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0)), 0, 4);
-                    bStream.Write(BitConverter.GetBytes(WF), 0, 4);
-                    bStream.Write(BitConverter.GetBytes(HF), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(width), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(height), 0, 4);
                     bStream.Write(BitConverter.GetBytes(1), 0, 4);
                     if (dds8Char == "DXT1")
                     {
@@ -159,16 +159,16 @@ namespace MHW_Tex
                     bStream.Write(BitConverter.GetBytes(65535), 0, 2);
                     bStream.Write(BitConverter.GetBytes(65535), 0, 2);
                     bStream.Write(new byte[8], 0, 8);
-                    // For formats other than DXT1 and BC5U, these four bytes hold 1 when HF equals WF;
+                    // For formats other than DXT1 and BC5U, these four bytes hold 1 when the height equals the width;
                     // otherwise they are zero.
-                    if (dds8Char == "DXT1" | dds8Char == "BC5U" | HF != WF) { bStream.Write(new byte[4], 0, 4); } else { bStream.Write(BitConverter.GetBytes(1), 0, 4); }
+                    if (dds8Char == "DXT1" | dds8Char == "BC5U" | height != width) { bStream.Write(new byte[4], 0, 4); } else { bStream.Write(BitConverter.GetBytes(1), 0, 4); }
                     bStream.Write(new byte[8], 0, 8);
 
                     for (int i = 0; i < 20; i++){bStream.Write(BitConverter.GetBytes(65535), 0, 2);}
                     //sub-levels offset
                     int HL=0, WL=0, MipMapSize;
-                    if (dds8Char == "BC5U") { HL = WF; WL = HF; }
-                    else { HL = WF;WL = WF; }
+                    if (dds8Char == "BC5U") { HL = width; WL = height; }
+                    else { HL = width;WL = width; }
                     bStream.Write(BitConverter.GetBytes(HL), 0, 4);
                     bStream.Write(BitConverter.GetBytes(WL), 0, 2);
                     bStream.Write(BitConverter.GetBytes(HL), 0, 2);
@@ -190,15 +190,15 @@ namespace MHW_Tex
                     {
                         // The offset of the second level sits after the full-size level. A
                         // 1024x1024 DXT1 image gives 1024*1024/2 + 272 = 524560.
-                        firstLev = HF * WF / 2 + tArray;
-                        blocks = HF * WF / 8;
+                        firstLev = height * width / 2 + tArray;
+                        blocks = height * width / 8;
                         boff = 8;
                     }
                     else if (dds8Char == "BC5U" | dds8Char == "DX10")
                     {
-                        // BC5U and BC7 use twice the DXT1 size per pixel, so level 0 spans HF*WF bytes.
-                        firstLev = HF * WF + tArray;
-                        blocks = HF * WF / 4;
+                        // BC5U and BC7 use twice the DXT1 size per pixel, so level 0 spans height*width bytes.
+                        firstLev = height * width + tArray;
+                        blocks = height * width / 4;
                         boff = 16;
                     }
                      bStream.Write(BitConverter.GetBytes(firstLev), 0, 4);
