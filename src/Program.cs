@@ -26,16 +26,16 @@ namespace MHW_Tex
                 byte[] fContent = File.ReadAllBytes(fName);
                 byte[] w, h;
                 int width = 0, height = 0, MipMapCount;
-                byte[] newFileBytes;
+                byte[] pixelData;
                 int TexType = 0;
-                string dds8Char = "";
+                string fourCC = "";
                 if (fileExt == "dds")
                 {
                     isDDS = true;
                     newFile = newFile + "tex";
                     // The four characters at bytes 84-87 choose the format id written to the tex
                     // header and the mip table sizes.
-                    dds8Char = System.Text.Encoding.Default.GetString(fContent, 84, 4);
+                    fourCC = System.Text.Encoding.Default.GetString(fContent, 84, 4);
                 }
                 else if (fileExt == "tex")
                 {
@@ -64,19 +64,19 @@ namespace MHW_Tex
                     Int16 maxSide;
                     if (height > width){maxSide = (Int16)height;}
                     else { maxSide = (Int16)width; }
-                    //Get the table bit offset
-                    Int16 tArray;
+                    //Get the pixel data offset
+                    Int16 dataOffset;
                     if (MipMapCount > 1)
                     {
                         // The header is 184 bytes, then one 8-byte mip table entry per stored level:
                         // 11 levels give 272.
-                        tArray = System.Convert.ToInt16(184 + 8 * MipMapCount);
+                        dataOffset = System.Convert.ToInt16(184 + 8 * MipMapCount);
                     }
-                    else {tArray = 192;}
+                    else {dataOffset = 192;}
                     // Everything after the tex header and mip table is copied unchanged as pixel
                     // data.
-                    newFileBytes = new byte[fContent.Length - tArray];
-                    System.Buffer.BlockCopy(fContent, tArray, newFileBytes, 0, newFileBytes.Length);
+                    pixelData = new byte[fContent.Length - dataOffset];
+                    System.Buffer.BlockCopy(fContent, dataOffset, pixelData, 0, pixelData.Length);
                     bStream.Write(System.Text.Encoding.ASCII.GetBytes("DDS |"), 0, 5);
                     bStream.Write(new byte[3], 0, 3);
                     bStream.Write(BitConverter.GetBytes(4103), 0, 2);
@@ -110,7 +110,7 @@ namespace MHW_Tex
                         bStream.Write(BitConverter.GetBytes(1), 0, 4);
                         bStream.Write(new byte[4], 0, 4);
                     }
-                    bStream.Write(newFileBytes, 0, newFileBytes.Length);
+                    bStream.Write(pixelData, 0, pixelData.Length);
                 }
 
                 //FROM DDS TO TEX
@@ -127,16 +127,16 @@ namespace MHW_Tex
                     //Get the big side
                     Int16 maxSide;
                     if (width > height) { maxSide = (Int16)width; } else { maxSide = (Int16)height; }
-                    //Get the table bit offset
-                    int tArray;
+                    //Get the pixel data offset
+                    int dataOffset;
                     // The header is 184 bytes, then one 8-byte mip table entry per level.
-                    tArray = 184 + 8 * System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0);
+                    dataOffset = 184 + 8 * System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0);
                     // The pixel data follows the 128-byte DDS header, and the 20-byte DX10 header too
                     // for DX10; the rest is copied as pixel data.
                     int ddsHead = 128;
-                    if (dds8Char == "DX10") { ddsHead = 148; }
-                    newFileBytes = new byte[fContent.Length - ddsHead];
-                    System.Buffer.BlockCopy(fContent, ddsHead, newFileBytes, 0, newFileBytes.Length);
+                    if (fourCC == "DX10") { ddsHead = 148; }
+                    pixelData = new byte[fContent.Length - ddsHead];
+                    System.Buffer.BlockCopy(fContent, ddsHead, pixelData, 0, pixelData.Length);
                     bStream.Write(System.Text.Encoding.ASCII.GetBytes("TEX"), 0, 3);
                     bStream.Write(new byte[1], 0, 1);
                     bStream.Write(BitConverter.GetBytes(16), 0, 4);
@@ -147,13 +147,13 @@ namespace MHW_Tex
                     bStream.Write(BitConverter.GetBytes(width), 0, 4);
                     bStream.Write(BitConverter.GetBytes(height), 0, 4);
                     bStream.Write(BitConverter.GetBytes(1), 0, 4);
-                    if (dds8Char == "DXT1")
+                    if (fourCC == "DXT1")
                     {
                         if (fileShort == "RMT"){bStream.Write(BitConverter.GetBytes(22), 0, 4);}
                         else {bStream.Write(BitConverter.GetBytes(23), 0, 4);} 
                     }
-                    else if (dds8Char == "BC5U") { bStream.Write(BitConverter.GetBytes(26), 0, 4); }
-                    else if (dds8Char == "DX10") { bStream.Write(BitConverter.GetBytes(31), 0, 4); }
+                    else if (fourCC == "BC5U") { bStream.Write(BitConverter.GetBytes(26), 0, 4); }
+                    else if (fourCC == "DX10") { bStream.Write(BitConverter.GetBytes(31), 0, 4); }
                     bStream.Write(BitConverter.GetBytes(1), 0, 4);
                     bStream.Write(new byte[12], 0, 12);
                     bStream.Write(BitConverter.GetBytes(65535), 0, 2);
@@ -161,13 +161,13 @@ namespace MHW_Tex
                     bStream.Write(new byte[8], 0, 8);
                     // For formats other than DXT1 and BC5U, these four bytes hold 1 when the height equals the width;
                     // otherwise they are zero.
-                    if (dds8Char == "DXT1" | dds8Char == "BC5U" | height != width) { bStream.Write(new byte[4], 0, 4); } else { bStream.Write(BitConverter.GetBytes(1), 0, 4); }
+                    if (fourCC == "DXT1" | fourCC == "BC5U" | height != width) { bStream.Write(new byte[4], 0, 4); } else { bStream.Write(BitConverter.GetBytes(1), 0, 4); }
                     bStream.Write(new byte[8], 0, 8);
 
                     for (int i = 0; i < 20; i++){bStream.Write(BitConverter.GetBytes(65535), 0, 2);}
                     //sub-levels offset
                     int HL=0, WL=0, MipMapSize;
-                    if (dds8Char == "BC5U") { HL = width; WL = height; }
+                    if (fourCC == "BC5U") { HL = width; WL = height; }
                     else { HL = width;WL = width; }
                     bStream.Write(BitConverter.GetBytes(HL), 0, 4);
                     bStream.Write(BitConverter.GetBytes(WL), 0, 2);
@@ -181,50 +181,50 @@ namespace MHW_Tex
                     bStream.Write(BitConverter.GetBytes(HL), 0, 2);
                     bStream.Write(new byte[8], 0, 8);
                     bStream.Write(new byte[24], 0, 24);
-                    // tArray is the offset of the first pixel byte and the base of every mip
+                    // dataOffset is the offset of the first pixel byte and the base of every mip
                     // offset that follows.
-                    bStream.Write(BitConverter.GetBytes(tArray), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(dataOffset), 0, 4);
                     bStream.Write(new byte[4], 0, 4);
-                    int firstLev = 0, MipLev, boff = 8, blocks =0; 
-                    if (dds8Char == "DXT1")
+                    int firstLev = 0, MipLev, blockSize = 8, firstLevSize =0; 
+                    if (fourCC == "DXT1")
                     {
                         // The offset of the second level sits after the full-size level. A
                         // 1024x1024 DXT1 image gives 1024*1024/2 + 272 = 524560.
-                        firstLev = height * width / 2 + tArray;
-                        blocks = height * width / 8;
-                        boff = 8;
+                        firstLev = height * width / 2 + dataOffset;
+                        firstLevSize = height * width / 8;
+                        blockSize = 8;
                     }
-                    else if (dds8Char == "BC5U" | dds8Char == "DX10")
+                    else if (fourCC == "BC5U" | fourCC == "DX10")
                     {
                         // BC5U and BC7 use twice the DXT1 size per pixel, so level 0 spans height*width bytes.
-                        firstLev = height * width + tArray;
-                        blocks = height * width / 4;
-                        boff = 16;
+                        firstLev = height * width + dataOffset;
+                        firstLevSize = height * width / 4;
+                        blockSize = 16;
                     }
                      bStream.Write(BitConverter.GetBytes(firstLev), 0, 4);
                     bStream.Write(new byte[4], 0, 4);
                     // Writes one entry fewer than the mip count, besides the first and last
                     // entries. For 1024 that is log2(1024)-2 = 8 entries.
-                    int loopit = System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0)) - 2;
-                    MipLev = firstLev + blocks; 
+                    int midLevels = System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0)) - 2;
+                    MipLev = firstLev + firstLevSize; 
                     // For a 1024x1024 DXT1 image, (524560 + 131072 - 272) / 5 = 131072.
-                    MipMapSize= (MipLev-tArray)/5; //+20% of total mip size
-                    for (int i = 0; i < loopit; i++)
+                    MipMapSize= (MipLev-dataOffset)/5; //+20% of total mip size
+                    for (int i = 0; i < midLevels; i++)
                     {
                         if(i>0)
                         {
                             // Each further level is a quarter of the previous one, but never less
-                            // than one block (boff bytes).
-                            MipMapSize /= 4; if(MipMapSize<boff) { MipMapSize = boff; }
+                            // than one block (blockSize bytes).
+                            MipMapSize /= 4; if(MipMapSize<blockSize) { MipMapSize = blockSize; }
                             MipLev += MipMapSize;
                         }
                         bStream.Write(BitConverter.GetBytes(MipLev), 0, 4);
                         bStream.Write(new byte[4], 0, 4);
                     }
                     // The last entry adds one more block past the previous level.
-                    bStream.Write(BitConverter.GetBytes(MipLev+boff), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(MipLev+blockSize), 0, 4);
                     bStream.Write(new byte[4], 0, 4);  
-                   bStream.Write(newFileBytes, 0, newFileBytes.Length);
+                   bStream.Write(pixelData, 0, pixelData.Length);
                 }
                 // File.Move throws when the destination exists, so the previous backup is removed
                 // first. Only one backup is ever kept.
