@@ -12,7 +12,6 @@ namespace MHW_Tex
         static void Main(string[] args)
         {
             bool isDDS = false;
-            string mainDir = System.IO.Directory.GetCurrentDirectory() + "\\";
                 string fName = args[0];
                 // The match below ignores case, and any extension other than "dds" leaves
                 // isDDS false, so the tex-to-dds path runs.
@@ -130,7 +129,7 @@ namespace MHW_Tex
                     //Get the pixel data offset
                     int dataOffset;
                     // The header is 184 bytes, then one 8-byte mip table entry per level.
-                    dataOffset = 184 + 8 * System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0);
+                    dataOffset = 184 + 8 * System.Convert.ToInt32(System.Math.Log(maxSide, 2.0) + 1.0);
                     // The pixel data follows the 128-byte DDS header, and the 20-byte DX10 header too
                     // for DX10; the rest is copied as pixel data.
                     int ddsHead = 128;
@@ -143,7 +142,7 @@ namespace MHW_Tex
                     bStream.Write(new byte[8], 0, 8);
                     bStream.Write(BitConverter.GetBytes(2), 0, 4);
                     // The mip count comes from the larger side: 1024 gives 11.
-                    bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0) + 1.0)), 0, 4);
+                    bStream.Write(BitConverter.GetBytes(System.Convert.ToInt32(System.Math.Log(maxSide, 2.0) + 1.0)), 0, 4);
                     bStream.Write(BitConverter.GetBytes(width), 0, 4);
                     bStream.Write(BitConverter.GetBytes(height), 0, 4);
                     bStream.Write(BitConverter.GetBytes(1), 0, 4);
@@ -205,7 +204,7 @@ namespace MHW_Tex
                     bStream.Write(new byte[4], 0, 4);
                     // Writes one entry fewer than the mip count, besides the first and last
                     // entries. For 1024 that is log2(1024)-2 = 8 entries.
-                    int midLevels = System.Convert.ToInt32(System.Math.Log((double)maxSide, 2.0)) - 2;
+                    int midLevels = System.Convert.ToInt32(System.Math.Log(maxSide, 2.0)) - 2;
                     MipLev = firstLev + firstLevSize; 
                     // For a 1024x1024 DXT1 image, (524560 + 131072 - 272) / 5 = 131072.
                     MipMapSize= (MipLev-dataOffset)/5; //+20% of total mip size
